@@ -16,15 +16,17 @@ namespace AnyingLauncher
         internal readonly Label status = new Label { Left = 16, Top = 16, Width = 448, Height = 40, Text = "正在准备…" };
         internal readonly ProgressBar bar = new ProgressBar { Left = 16, Top = 60, Width = 448, Height = 20 };
         internal readonly Button start = new Button { Left = 344, Top = 92, Width = 120, Height = 32, Text = "开始游戏", Enabled = false };
+        internal readonly Button repair = new Button { Left = 216, Top = 92, Width = 120, Height = 32, Text = "修复客户端", Enabled = false };
         private LaunchConfig readyConfig;
         private ReleaseManifest readyManifest;
 
         internal MainForm()
         {
             Text = "暗影启动器"; ClientSize = new Size(480, 140); FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false; StartPosition = FormStartPosition.CenterScreen;
-            Controls.AddRange(new Control[] { status, bar, start });
+            Controls.AddRange(new Control[] { status, bar, start, repair });
             Shown += delegate { Run(false); };
             start.Click += delegate { StartGame(); };
+            repair.Click += delegate { Run(true); };
         }
 
         /// <summary>
@@ -33,8 +35,8 @@ namespace AnyingLauncher
         /// </summary>
         private void Run(bool forceRepair)
         {
-            start.Enabled = false;
-            new Thread(() => { try { Check(forceRepair); } catch (Exception ex) { Report(Describe(ex), 0); } }) { IsBackground = true }.Start();
+            start.Enabled = false; repair.Enabled = false;
+            new Thread(() => { try { Check(forceRepair); } catch (Exception ex) { Report(Describe(ex), 0); } Ui(() => repair.Enabled = true); }) { IsBackground = true }.Start();
         }
 
         internal void Check(bool forceRepair)
@@ -72,6 +74,22 @@ namespace AnyingLauncher
         /// </summary>
         internal void Prepare(LaunchConfig config, LocalState state, ReleaseManifest manifest, bool forceRepair)
         {
+            UpdateEngine engine = new UpdateEngine(Report);
+            LauncherRelease launcher = manifest.launcher;
+            // A required launcher update, or one below the minimum version, runs without asking.
+            // InstallLauncher hands over to the helper and ends the launcher.
+            if (launcher.version != LauncherVersion && (launcher.updatePolicy == "required" || Below(LauncherVersion, launcher.minimumVersion) || Ask("发现启动器新版本 " + launcher.version + "，是否现在更新？")))
+            {
+                engine.InstallLauncher(launcher);
+                return;
+            }
+            ClientRelease client = manifest.client;
+            bool valid = engine.VerifyInstalledFiles(state);
+            bool due = forceRepair || !valid || client.version != state.clientVersion || client.resourceVersion != state.resourceVersion;
+            // Repairs, broken files, required updates and versions below the minimum are installed
+            // without asking; an optional update can be declined and the installed client is used.
+            if (due && (forceRepair || !valid || client.updatePolicy == "required" || Below(state.clientVersion, client.minimumVersion) || Ask("发现客户端新版本 " + client.version + "，是否现在更新？\n\n" + String.Join("\n", client.notes ?? new string[0]))))
+                engine.Install(manifest, state, UpdateEngine.RequiresFullPackage(forceRepair, valid));
             readyConfig = config; readyManifest = manifest;
             Report("客户端已就绪，版本 " + state.clientVersion, 100);
             Ui(() => start.Enabled = true);
@@ -96,6 +114,8 @@ namespace AnyingLauncher
             AggregateException inner = ex.InnerException as AggregateException;
             return inner == null ? ex.Message : ex.Message + " " + String.Join(" ", inner.InnerExceptions.Select(e => e.Message).Distinct());
         }
+        private static bool Below(string version, string minimum) { Version installed, required; return Version.TryParse(version, out installed) && Version.TryParse(minimum, out required) && installed < required; }
+        private bool Ask(string question) { bool yes = false; Ui(() => yes = MessageBox.Show(this, question, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes); return yes; }
         private void Report(string text, int percent) { Ui(() => { status.Text = text; bar.Value = Math.Max(0, Math.Min(100, percent)); }); }
         private void Ui(Action action) { if (InvokeRequired) Invoke(action); else action(); }
     }
