@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace AnyingLauncher.Tests
@@ -67,9 +66,7 @@ namespace AnyingLauncher.Tests
                 form.Prepare(config, state, Install.Manifest("1", "optional", server.Serve("full.zip", new byte[0])), false);
                 Assert.True(form.start.Enabled);
                 Install.Click(form.start);
-                for (int i = 0; i < 100 && !File.Exists(Install.Full("java-args.txt")); i++) Thread.Sleep(100);
-                Thread.Sleep(200);
-                Assert.Equal(new[] { Paths.Base, "-cp", "client.zip", "AnyingGameClient", "127.0.0.1", "7000", Install.Ticket }, File.ReadAllLines(Install.Full("java-args.txt")));
+                Assert.Equal(new[] { Paths.Base, "-cp", "client.zip", "AnyingGameClient", "127.0.0.1", "7000", Install.Ticket }, Install.WaitFor(Install.Full("java-args.txt")).TrimEnd('\n').Split('\n'));
             }
         }
     }

@@ -65,13 +65,20 @@ namespace AnyingLauncher.Tests
 
         internal static void Reset()
         {
-            foreach (string dir in new[] { "data", "pak", Paths.Work }) { string full = Path.Combine(Paths.Base, dir); if (Directory.Exists(full)) Directory.Delete(full, true); }
+            foreach (string dir in new[] { "data", Paths.Work }) { string full = Path.Combine(Paths.Base, dir); if (Directory.Exists(full)) Directory.Delete(full, true); }
             foreach (string file in new[] { "client.zip", "version.json", "launch-config.json", "fake-java", "java-args.txt" }) File.Delete(Path.Combine(Paths.Base, file));
         }
 
         internal static string Full(string relative) { return Path.Combine(Paths.Base, relative); }
         internal static string Read(string relative) { return File.ReadAllText(Full(relative)); }
         internal static void Write(string relative, string text) { Directory.CreateDirectory(Path.GetDirectoryName(Full(relative))); File.WriteAllText(Full(relative), text); }
+        /// <summary>Waits up to ten seconds for a file that another process writes, then reads it.</summary>
+        internal static string WaitFor(string path)
+        {
+            for (int i = 0; i < 100 && !File.Exists(path); i++) Thread.Sleep(100);
+            Thread.Sleep(200);
+            return File.ReadAllText(path);
+        }
         internal static string Hash(byte[] bytes) { using (SHA256 sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant(); }
 
         internal static LaunchConfig Config(TestServer server)

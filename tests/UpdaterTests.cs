@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Threading;
 using Xunit;
 
 namespace AnyingLauncher.Tests
@@ -42,10 +41,7 @@ namespace AnyingLauncher.Tests
             Assert.Equal(0, RunHelper());
             Assert.Equal(File.ReadAllBytes(helper), File.ReadAllBytes(Path.Combine(install, "暗影启动器.exe")));
             Assert.Equal("old launcher", File.ReadAllText(Path.Combine(install, "暗影启动器.exe.previous")));
-            string started = Path.Combine(temp, "anying-updater-error.txt");
-            for (int i = 0; i < 100 && !File.Exists(started); i++) Thread.Sleep(100);
-            Thread.Sleep(200);
-            Assert.Contains("用法", File.ReadAllText(started));
+            Assert.Contains("用法", Install.WaitFor(Path.Combine(temp, "anying-updater-error.txt")));
         }
 
         [Fact]
