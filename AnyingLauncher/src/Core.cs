@@ -73,9 +73,9 @@ namespace AnyingLauncher {
   }
   internal static string Sha256(string path){using(FileStream stream=File.OpenRead(path)){using(SHA256 sha=SHA256.Create()){return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-","").ToLowerInvariant();}}}
   /// <summary>
-  /// Despite the name, this is an ordinary case-insensitive comparison, with null treated as empty.
+  /// Compares two hex digests case-insensitively, with null treated as empty.
   /// </summary>
-  internal static bool ConstantEquals(string left,string right){return string.Equals(left??"",right??"",StringComparison.OrdinalIgnoreCase);}
+  internal static bool HashEquals(string left,string right){return string.Equals(left??"",right??"",StringComparison.OrdinalIgnoreCase);}
  }
  internal static class ManifestTrust {
   internal static ReleaseManifest Verify(string json){

@@ -129,7 +129,7 @@ namespace AnyingLauncher
                 progress("正在检查本地文件 " + (++count) + "/" + state.managedFiles.Count, Math.Min(20, (count * 20 / state.managedFiles.Count)));
                 // Any missing, resized or hash-mismatched file fails the whole check. The size is
                 // compared first so the SHA-256 is skipped when it differs.
-                if (!File.Exists(target) || new FileInfo(target).Length != file.Value.size || !Security.ConstantEquals(Security.Sha256(target), file.Value.sha256)) return false;
+                if (!File.Exists(target) || new FileInfo(target).Length != file.Value.size || !Security.HashEquals(Security.Sha256(target), file.Value.sha256)) return false;
             }
             return true;
         }
@@ -179,9 +179,9 @@ namespace AnyingLauncher
             // replaces the launcher after this process exits.
             ProcessStartInfo psi = new ProcessStartInfo(helper, Process.GetCurrentProcess().Id + " \"" + archive + "\" \"" + Paths.Base + "\"");
             psi.WorkingDirectory = Paths.Base; psi.UseShellExecute = true; Process.Start(psi);
-            BeginInvokeExit();
+            ExitLauncher();
         }
-        private static void BeginInvokeExit() { System.Windows.Forms.Application.Exit(); }
+        private static void ExitLauncher() { System.Windows.Forms.Application.Exit(); }
 
         private void Download(PackageRef package, string destination)
         {
@@ -224,7 +224,7 @@ namespace AnyingLauncher
             // Size is checked before the hash. Together with the hash it binds the download to the
             // manifest entry.
             if (new FileInfo(path).Length != package.size) throw new InvalidDataException("下载大小与版本清单不一致。");
-            if (!Security.ConstantEquals(Security.Sha256(path), package.sha256)) throw new InvalidDataException("下载文件 SHA-256 校验失败。");
+            if (!Security.HashEquals(Security.Sha256(path), package.sha256)) throw new InvalidDataException("下载文件 SHA-256 校验失败。");
         }
         private void ApplyArchive(string archivePath, string transaction, LocalState state, ClientRelease release)
         {
@@ -250,7 +250,7 @@ namespace AnyingLauncher
                     // same path twice.
                     string rel = Security.SafeRelative(entry.FullName.Substring(8)); PackageFile pf; if (!expected.TryGetValue(rel, out pf) || !seen.Add(rel)) throw new InvalidDataException("更新包文件与声明不一致：" + rel);
                     string outPath = Path.Combine(stage, rel.Replace('/', Path.DirectorySeparatorChar)); Directory.CreateDirectory(Path.GetDirectoryName(outPath)); entry.ExtractToFile(outPath, false);
-                    if (new FileInfo(outPath).Length != pf.size || !Security.ConstantEquals(Security.Sha256(outPath), pf.sha256)) throw new InvalidDataException("更新包内部校验失败：" + rel);
+                    if (new FileInfo(outPath).Length != pf.size || !Security.HashEquals(Security.Sha256(outPath), pf.sha256)) throw new InvalidDataException("更新包内部校验失败：" + rel);
                 }
                 // Every declared file must have appeared exactly once in the archive.
                 if (seen.Count != expected.Count) throw new InvalidDataException("更新包缺少已声明文件。");
