@@ -266,13 +266,12 @@ namespace AnyingLauncher
             try
             {
                 int index = 0;
-                int total = expected.Count + (doc.deletedPaths ?? new string[0]).Length;
                 List<string> deleted = new List<string>();
                 foreach (string d in doc.deletedPaths ?? new string[0]) deleted.Add(Security.SafeRelative(d));
                 // A full package also deletes previously managed files that it no longer lists.
                 if (doc.kind == "full" && state.managedFiles != null)
                     foreach (string managed in state.managedFiles.Keys) if (!expected.ContainsKey(managed) && !deleted.Contains(managed)) deleted.Add(Security.SafeRelative(managed));
-                total = expected.Count + deleted.Count;
+                int total = expected.Count + deleted.Count;
                 foreach (PackageFile pf in expected.Values) { ReplaceOne(pf.path, stage, backup, journal); progress("正在安装文件", 58 + ((++index)*34/Math.Max(1,total))); }
                 foreach (string rel in deleted) { BackupDelete(rel, backup, journal); progress("正在清理旧文件", 58 + ((++index) * 34 / Math.Max(1, total))); }
                 Dictionary<string, FileRecord> next = doc.kind == "full" ? new Dictionary<string, FileRecord>(StringComparer.OrdinalIgnoreCase) : new Dictionary<string, FileRecord>(state.managedFiles ?? new Dictionary<string, FileRecord>(), StringComparer.OrdinalIgnoreCase);
